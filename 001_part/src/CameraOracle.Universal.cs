@@ -8,6 +8,10 @@ using System.Threading;
 using MelonLoader;
 using MelonLoader.Utils;
 using Il2CppInterop.Runtime;
+using static SybeTo.Il2CppInvoke;
+
+[assembly: MelonInfo(typeof(SybeTo.CameraOracleUniversal), "CameraOracleUniversal", "3.0.0", "SybeTo")]
+[assembly: MelonGame(null, null)]
 
 namespace SybeTo
 {
@@ -142,6 +146,33 @@ namespace SybeTo
             return IL2CPP.il2cpp_class_get_method_from_name(klass, name, argc);
         }
 
+        private bool ResolveReflection()
+        {
+            foreach (string asm in UnityAssemblyNames)
+            {
+                if (_cameraClass == nint.Zero) _cameraClass = IL2CPP.GetIl2CppClass(asm, "UnityEngine", "Camera");
+                if (_transformClass == nint.Zero) _transformClass = IL2CPP.GetIl2CppClass(asm, "UnityEngine", "Transform");
+                if (_timeClass == nint.Zero) _timeClass = IL2CPP.GetIl2CppClass(asm, "UnityEngine", "Time");
+            }
+            _mAllCameras = Method(_cameraClass, "get_allCameras", 0);
+            _mMain = Method(_cameraClass, "get_main", 0);
+            _mW2C = Method(_cameraClass, "get_worldToCameraMatrix", 0);
+            _mC2W = Method(_cameraClass, "get_cameraToWorldMatrix", 0);
+            _mProj = Method(_cameraClass, "get_projectionMatrix", 0);
+            _mFov = Method(_cameraClass, "get_fieldOfView", 0);
+            _mAspect = Method(_cameraClass, "get_aspect", 0);
+            _mNear = Method(_cameraClass, "get_nearClipPlane", 0);
+            _mFar = Method(_cameraClass, "get_farClipPlane", 0);
+            _mTransform = Method(_cameraClass, "get_transform", 0);
+            _mPosition = Method(_transformClass, "get_position", 0);
+            _mRotation = Method(_transformClass, "get_rotation", 0);
+            _mTimeFrameCount = Method(_timeClass, "get_frameCount", 0);
+            _mTimeRealtimeSinceStartup = Method(_timeClass, "get_realtimeSinceStartup", 0);
+            return _cameraClass != nint.Zero && _mAllCameras != nint.Zero && _mW2C != nint.Zero;
+        }
+
+        private static string Found(nint p) => p != nint.Zero ? "ok" : "MISSING";
+
         private void LogResolution()
         {
             LoggerInstance.Msg("[SybeToOracle] reflection resolution:");
@@ -186,6 +217,84 @@ namespace SybeTo
         // ====================================================================
         // Per-frame harvest: invoke accessors → build a JSON record.
         // ====================================================================
+        public override void OnLateUpdate()
+        {
+            if (!_enabled) return;
+            int flagNow = Environment.TickCount;
+            if (flagNow - _lastFlagCheckMs >= 1000 || _lastFlagCheckMs == int.MinValue)
+            {
+                _lastFlagCheckMs = flagNow;
+                UpdateCaptureActive();
+            }
+            if (!_captureActive) return;
+
+            EnsureWriter();
+            if (_writerState == null) return;
+
+            try
+            {
+                QueryPerformanceCounter(out long qpc);
+                int frame = _mTimeFrameCount != nint.Zero ? InvokeInt(_mTimeFrameCount, nint.Zero) : ++_fallbackFrame;
+
+                // Probe the action lanes over a short bounded window, so a
+                // bridge that comes up late is still found.
+                if (_actions == null && _actionProbeAttempts < MaxActionProbeAttempts &&
+                    ++_actionWarmupFrames >= _nextActionProbeFrame)
+                {
+                    _actionProbeAttempts++;
+                    _actions = Il2CppActionHarvester.TryCreate(LoggerInstance);
+                    if (_actions == null) _nextActionProbeFrame = _actionWarmupFrames + ActionProbeRetryFrames;
+                }
+                _actions?.Pump();
+                if (!_equipmentProbeDone && ++_equipmentWarmupFrames >= ActionProbeWarmupFrames)
+                {
+                    _equipmentProbeDone = true;
+                    _equipment = SonsEquipmentSampler.TryCreate(LoggerInstance);
+                }
+                _equipment?.Sample();
+
+                nint cams = InvokeRef(_mAllCameras, nint.Zero);
+                uint count = cams == nint.Zero ? 0 : IL2CPP.il2cpp_array_length(cams);
+                if (count == 0) return;
+                nint main = InvokeRef(_mMain, nint.Zero);
+                nint cam = SelectGameplayCamera(cams, count, main);
+                if (cam == nint.Zero) return;
+                if (!_selfCheckDone) SelfCheck(count, cam);
+
+                _sb.Clear();
+                _sb.Append("{\"type\":\"camera\",\"qpc\":").Append(qpc);
+                _sb.Append(",\"frame\":").Append(frame);
+                float t = InvokeFloat(_mTimeRealtimeSinceStartup, nint.Zero);
+                if (!float.IsNaN(t)) _sb.Append(",\"t\":").Append(F(t));
+                _sb.Append(",\"is_main\":").Append(cam == main ? "true" : "false");
+                AppendFloat(",\"fov_v_deg\":", _mFov, cam);
+                AppendFloat(",\"aspect\":", _mAspect, cam);
+                AppendFloat(",\"near\":", _mNear, cam);
+                AppendFloat(",\"far\":", _mFar, cam);
+                nint transform = InvokeRef(_mTransform, cam);
+                float[] pos = transform == nint.Zero ? null : InvokeFloats(_mPosition, transform, 3);
+                if (FiniteArray(pos, 3)) AppendArr(",\"pos\":", pos);
+                float[] rot = transform == nint.Zero ? null : InvokeFloats(_mRotation, transform, 4);
+                if (FiniteArray(rot, 4)) AppendArr(",\"rot_xyzw\":", rot);
+                float[] w2c = InvokeMatrix(_mW2C, cam);
+                if (FiniteArray(w2c, 16)) AppendArr(",\"world_to_camera\":", w2c);
+                float[] c2w = InvokeMatrix(_mC2W, cam);
+                if (FiniteArray(c2w, 16)) AppendArr(",\"camera_to_world\":", c2w);
+                float[] proj = InvokeMatrix(_mProj, cam);
+                if (FiniteArray(proj, 16)) AppendArr(",\"projection\":", proj);
+                _actions?.AppendActions(_sb);
+                _equipment?.AppendEquipment(_sb);
+                _sb.Append('}');
+                RecordFrameHarvestRecovery(qpc);
+                EnqueueLine(_sb.ToString());
+            }
+            catch (Exception e)
+            {
+                RecordFrameHarvestFailure(FrameHarvestFailureClass(e));
+                LoggerInstance.Warning("[SybeToOracle] frame harvest error: " + e.Message);
+            }
+        }
+
         private bool IsCaptureActive()
         {
             try
@@ -222,6 +331,16 @@ namespace SybeTo
                 if (element == target) return true;
             }
             return false;
+        }
+
+        private static nint FirstCameraInArray(nint arr, uint len)
+        {
+            for (uint i = 0; i < len; i++)
+            {
+                nint element = Marshal.ReadIntPtr(arr, ArrayDataOffset + (int)i * IntPtr.Size);
+                if (element != nint.Zero) return element;
+            }
+            return nint.Zero;
         }
 
         private nint SelectGameplayCamera(nint arr, uint len, nint mainCam)
@@ -436,6 +555,43 @@ namespace SybeTo
                 state.HealthQueue.Enqueue(line);
             }
         }
+        private void RecordFrameHarvestFailure(string failureClass)
+        {
+            WriterState state = _writerState;
+            if (state == null) return;
+            QueryPerformanceCounter(out long now);
+            if (!state.FrameHarvestFaultActive)
+            {
+                state.FrameHarvestFaultActive = true;
+                state.FrameHarvestFaultStateQpc = now;
+                if (state.FrameHarvestFailureEpisodeCount < int.MaxValue)
+                    state.FrameHarvestFailureEpisodeCount++;
+            }
+            int consecutive = state.FrameHarvestFailureCount == int.MaxValue
+                ? int.MaxValue
+                : state.FrameHarvestFailureCount + 1;
+            state.FrameHarvestFailureCount = consecutive;
+            if (state.FrameHarvestFailureTotal < int.MaxValue)
+                state.FrameHarvestFailureTotal++;
+            state.LastFrameHarvestFailureCount = state.FrameHarvestFailureTotal;
+            state.LastFrameHarvestFailureClass = failureClass;
+            state.FrameHarvestRecoveryPending = true;
+            if (consecutive == 1)
+                EnqueueFrameHarvestHealth(state, now, false);
+        }
+
+        private void RecordFrameHarvestRecovery(long qpc)
+        {
+            WriterState state = _writerState;
+            if (state == null || !state.FrameHarvestRecoveryPending) return;
+            state.FrameHarvestRecoveryPending = false;
+            state.FrameHarvestFaultActive = false;
+            state.FrameHarvestFaultStateQpc = qpc;
+            state.FrameHarvestRecoveryCount++;
+            EnqueueFrameHarvestHealth(state, qpc, true);
+            state.FrameHarvestFailureCount = 0;
+        }
+
         private void EnqueueFrameHarvestHealth(WriterState state, long qpc, bool recovered)
         {
             if (!ReferenceEquals(state, _writerState)) return;

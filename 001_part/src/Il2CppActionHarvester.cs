@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using Il2CppInterop.Runtime;
 using MelonLoader;
+using static SybeTo.Il2CppInvoke;
 
 namespace SybeTo;
 
@@ -109,6 +111,40 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
         }
     }
 
+    private bool TryArmInputSystem()
+    {
+        foreach (var asm in InputAsmNames)
+        {
+            var assetClass = IL2CPP.GetIl2CppClass(asm, "UnityEngine.InputSystem", "InputActionAsset");
+            var mapClass = IL2CPP.GetIl2CppClass(asm, "UnityEngine.InputSystem", "InputActionMap");
+            var actionClass = IL2CPP.GetIl2CppClass(asm, "UnityEngine.InputSystem", "InputAction");
+            if (assetClass == IntPtr.Zero || mapClass == IntPtr.Zero || actionClass == IntPtr.Zero) continue;
+            var mMaps = Method(assetClass, "get_actionMaps", 0);
+            var mMapName = Method(mapClass, "get_name", 0);
+            var mMapActions = Method(mapClass, "get_actions", 0);
+            _mActName = Method(actionClass, "get_name", 0);
+            _mActIsPressed = Method(actionClass, "IsPressed", 0);
+            _mActWasPerformed = Method(actionClass, "WasPerformedThisFrame", 0);
+            _mActReadObject = Method(actionClass, "ReadValueAsObject", 0);
+            _mActEnabled = Method(actionClass, "get_enabled", 0);
+            if (mMaps == IntPtr.Zero || mMapActions == IntPtr.Zero || _mActName == IntPtr.Zero ||
+                _mActIsPressed == IntPtr.Zero) continue;
+
+            foreach (var asset in FindObjectsOfType(assetClass))
+                foreach (var map in ReadOnlyArrayItems(InvokeRef(mMaps, asset)))
+                {
+                    if (IsNonGameplayContext(InvokeString(mMapName, map))) continue;
+                    foreach (var action in ReadOnlyArrayItems(InvokeRef(mMapActions, map)))
+                    {
+                        if (_isActions.Count >= MaxPolledInputActions) break;
+                        if (!IsLookAxis(InvokeString(_mActName, action))) _isActions.Add(action);
+                    }
+                }
+            return _isActions.Count > 0;
+        }
+        return false;
+    }
+
     private bool TryArmLegacy()
     {
         var input = ResolveCore("Input");
@@ -137,7 +173,52 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
         }
     }
 
+    public void Pump()
+    {
+        _held.Clear();
+        if (_faulted) return;
+        var clock = Stopwatch.StartNew();
+        try
+        {
+            if (_lane == "legacy_inputmanager") PumpLegacy();
+            else PumpInputSystem();
+        }
+        catch (Exception e)
+        {
+            _faulted = true;
+            _held.Clear();
+            _log?.Warning("[SybeToActions] (il2cpp) read failed (disabled): " + e.Message);
+            return;
+        }
+        if (clock.ElapsedMilliseconds <= SlowPumpDisableMs)
+        {
+            _slowPumpSamples = 0;
+            return;
+        }
+        if (++_slowPumpSamples < SlowPumpSamplesBeforeDisable) return;
+        _faulted = true;
+        _held.Clear();
+        _log?.Warning("[SybeToActions] (il2cpp) pump took " + clock.ElapsedMilliseconds + "ms for " +
+            _slowPumpSamples + " samples in a row; actions disabled for this session");
+    }
+
     // ---- Input System -------------------------------------------------------
+    private void PumpInputSystem()
+    {
+        foreach (var action in _isActions)
+        {
+            if (_mActEnabled != IntPtr.Zero && InvokeInt(_mActEnabled, action) == 0) continue;
+            bool pressed = InvokeInt(_mActIsPressed, action) != 0;
+            bool performed = !pressed && InvokeInt(_mActWasPerformed, action) != 0;
+            if (!pressed && !performed) continue;
+            float value = ReadActionValue(action);
+            if (Math.Abs(value) < AxisDeadzone) continue;
+            var name = InvokeString(_mActName, action);
+            if (String.IsNullOrEmpty(name)) continue;
+            _held[name] = new ActionState { Type = pressed ? "BUTTON_HOLD" : "BUTTON_PRESS", Value = value };
+        }
+    }
+
     // Reads the action's boxed value object and unboxes it as a float;
     // anything unreadable falls back to 1.
     private float ReadActionValue(nint action)
@@ -186,6 +267,16 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
         klass == IntPtr.Zero
             ? IntPtr.Zero
             : Il2CppInterop.Runtime.IL2CPP.il2cpp_class_get_method_from_name(klass, name, argc);
+
+    private static nint ResolveCore(string name)
+    {
+        foreach (var asm in CoreAsmNames)
+        {
+            var klass = Il2CppInterop.Runtime.IL2CPP.GetIl2CppClass(asm, "UnityEngine", name);
+            if (klass != IntPtr.Zero) return klass;
+        }
+        return IntPtr.Zero;
+    }
 
     private nint[] FindObjectsOfType(nint typeClass)
     {

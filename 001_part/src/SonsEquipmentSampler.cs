@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Il2CppInterop.Runtime;
 using MelonLoader;
+using static SybeTo.Il2CppInvoke;
 
 namespace SybeTo;
 
@@ -41,6 +42,68 @@ internal sealed partial class SonsEquipmentSampler : IDisposable
             log?.Warning("[SybeToEquipment] Sons equipment sampler unavailable: " + e.Message);
             return null;
         }
+    }
+
+    private bool Resolve()
+    {
+        foreach (var asm in GameAsmNames)
+        {
+            if (_inventoryClass == IntPtr.Zero) _inventoryClass = IL2CPP.GetIl2CppClass(asm, "Sons.Inventory", "PlayerInventory");
+            if (_itemInstanceClass == IntPtr.Zero) _itemInstanceClass = IL2CPP.GetIl2CppClass(asm, "Sons.Items.Core", "ItemInstance");
+            if (_itemDatabaseClass == IntPtr.Zero) _itemDatabaseClass = IL2CPP.GetIl2CppClass(asm, "Sons.Items.Core", "ItemDatabaseManager");
+        }
+        _mRightHandItem = Method(_inventoryClass, "get_RightHandItem", 0);
+        _mLeftHandItem = Method(_inventoryClass, "get_LeftHandItem", 0);
+        _mItemId = Method(_itemInstanceClass, "get_ItemId", 0);
+        _mItemData = Method(_itemInstanceClass, "get_Data", 0);
+        _mItemById = Method(_itemDatabaseClass, "ItemById", 1);
+        return _mRightHandItem != IntPtr.Zero || _mLeftHandItem != IntPtr.Zero;
+    }
+
+    /// <summary>Per-frame sample of both hands into the equipment object.</summary>
+    public void Sample()
+    {
+        _equipmentJson = null;
+        if (_faulted) return;
+        try
+        {
+            if (_inventory == IntPtr.Zero)
+            {
+                var found = FindObjectsOfType(_inventoryClass);
+                if (found.Length == 0) return;
+                _inventory = found[0];
+            }
+            var sb = new StringBuilder("{");
+            bool first = true;
+            AppendSlot(sb, ref first, ReadSlot("right", _mRightHandItem));
+            AppendSlot(sb, ref first, ReadSlot("left", _mLeftHandItem));
+            if (!first) _equipmentJson = sb.Append('}').ToString();
+        }
+        catch (Exception e)
+        {
+            _faulted = true;
+            _log?.Warning("[SybeToEquipment] hand item read failed (disabled): " + e.Message);
+        }
+    }
+
+    private Slot ReadSlot(string side, nint handMethod)
+    {
+        var item = InvokeRef(handMethod, _inventory);
+        if (item == IntPtr.Zero) return default;
+        int id = InvokeInt(_mItemId, item);
+        var data = InvokeRef(_mItemData, item);
+        if (data == IntPtr.Zero && id > 0) data = InvokeIndexed(_mItemById, IntPtr.Zero, id);
+        return new Slot { HasValue = true, Side = side, Id = id, Name = ReadItemName(data) };
+    }
+
+    private static nint FirstMethod(nint klass, string[] names)
+    {
+        foreach (var name in names)
+        {
+            var method = Method(klass, name, 0);
+            if (method != IntPtr.Zero) return method;
+        }
+        return IntPtr.Zero;
     }
 
     public void AppendEquipment(StringBuilder sb)
