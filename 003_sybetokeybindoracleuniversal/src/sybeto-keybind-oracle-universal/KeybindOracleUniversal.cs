@@ -7,6 +7,10 @@ using MelonLoader;
 using MelonLoader.Utils;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
+using static SybeTo.Il2CppInvoke;
+
+[assembly: MelonInfo(typeof(SybeTo.KeybindOracleUniversal), "KeybindOracleUniversal", "3.0.0", "SybeTo")]
+[assembly: MelonGame(null, null)]
 
 namespace SybeTo
 {
@@ -213,6 +217,51 @@ namespace SybeTo
             if (dev == "keyboard")
                 return leaf; // e.g. "k", "e", "leftCtrl"
             return null; // gamepad/touch/xr/pen are not kbm evidence
+        }
+
+        private static nint ResolveClass(string name)
+        {
+            foreach (string asm in InputAsmNames)
+                foreach (string ns in InputNamespaces)
+                {
+                    nint klass = IL2CPP.GetIl2CppClass(asm, ns, name);
+                    if (klass != IntPtr.Zero) return klass;
+                }
+            return IntPtr.Zero;
+        }
+
+        // Asset -> gameplay maps -> actions -> bindings; each keyboard/mouse
+        // control path that names a key is added under that key.
+        private void HarvestAsset(nint asset, SortedDictionary<string, OrderedSet> keyed)
+        {
+            foreach (nint map in Items(asset, "get_actionMaps"))
+            {
+                if (IsNonGameplayContext(InvokeString(Method(IL2CPP.il2cpp_object_get_class(map), "get_name", 0), map)))
+                    continue;
+                foreach (nint action in Items(map, "get_actions"))
+                {
+                    string actionName = InvokeString(Method(IL2CPP.il2cpp_object_get_class(action), "get_name", 0), action);
+                    foreach (nint binding in Items(action, "get_bindings"))
+                    {
+                        nint getPath = Method(IL2CPP.il2cpp_object_get_class(binding), "get_effectivePath", 0);
+                        Add(keyed, KeyFromControlPath(InvokeString(getPath, binding)), actionName);
+                    }
+                }
+            }
+        }
+
+        // Elements of the ReadOnlyArray that the getter returns, through its get_Count/get_Item.
+        private static List<nint> Items(nint owner, string getter)
+        {
+            var items = new List<nint>();
+            nint array = InvokeRef(Method(IL2CPP.il2cpp_object_get_class(owner), getter, 0), owner);
+            if (array == IntPtr.Zero) return items;
+            nint klass = IL2CPP.il2cpp_object_get_class(array);
+            int count = InvokeInt(Method(klass, "get_Count", 0), array);
+            nint getItem = Method(klass, "get_Item", 1);
+            for (int i = 0; i < count; i++)
+                items.Add(InvokeIndexed(getItem, array, i));
+            return items;
         }
 
         private static nint Method(nint klass, string name, int argc)
