@@ -1,0 +1,78 @@
+using System.Text.Json;
+
+namespace SybeTo.Tests;
+
+// The lanes arm on the 120th captured frame; both oracles carry them.
+public class ActionLaneTests
+{
+    private static readonly object PlayerCam = OracleRun.Camera("PlayerCam", "MainCamera");
+
+    private static Dictionary<int, string> ActionsByFrame(OracleRun run) =>
+        run.CameraRows().Where(row => row.TryGetProperty("actions", out _)).ToDictionary(
+            row => row.GetProperty("frame").GetInt32(),
+            row => string.Join(";", row.GetProperty("actions").EnumerateArray().Select(a =>
+                $"{a.GetProperty("name").GetString()}/{a.GetProperty("type").GetString()}/{a.GetProperty("value").GetSingle()}")));
+
+    [Theory]
+    [InlineData("CameraOracleUniversal", "il2cpp")]
+    [InlineData("CameraOracleMono", "mono")]
+    public void InputSystemLane_CarriesHeldGameplayActionsOnTheirFramesOnly(string mod, string backend)
+    {
+        var scene = new
+        {
+            name = "Forest",
+            cameras = new[] { PlayerCam },
+            action_maps = new object[]
+            {
+                new { name = "Player", actions = new object[]
+                {
+                    new { name = "Jump", bindings = new[] { "<Keyboard>/space" }, held = new[] { 121, 123 } },
+                    new { name = "Throttle", held = new[] { 122 }, value = 0.5f },
+                    new { name = "Creep", held = new[] { 124 }, value = 0.1f }, // under the deadzone
+                    new { name = "Sprint", held = new[] { 121 }, enabled = false },
+                    new { name = "Look", held = new[] { 121, 122, 123, 124 } },
+                } },
+                new { name = "UI", actions = new object[] { new { name = "Submit", held = new[] { 122 } } } },
+            },
+        };
+        var run = OracleRun.Start(scene, "S1", 125, mod);
+
+        Assert.Equal(new Dictionary<int, string>
+        {
+            [121] = "Jump/BUTTON_HOLD/1", [122] = "Throttle/BUTTON_HOLD/0.5", [123] = "Jump/BUTTON_HOLD/1",
+        }, ActionsByFrame(run));
+        Assert.Contains($"({backend}) lane=input_system armed (4 gameplay actions)", run.Log.ToString());
+    }
+
+    [Theory]
+    [InlineData("CameraOracleUniversal", "il2cpp")]
+    [InlineData("CameraOracleMono", "mono")]
+    public void LegacyLane_WhenTheWorldHasNoInputAction(string mod, string backend)
+    {
+        var scene = new
+        {
+            name = "Forest",
+            cameras = new[] { PlayerCam },
+            legacy_buttons = new Dictionary<string, int[]> { ["Fire1"] = new[] { 121 }, ["Cancel"] = new[] { 122 } },
+        };
+        var run = OracleRun.Start(scene, "S1", 123, mod);
+
+        Assert.Equal(new Dictionary<int, string> { [121] = "Fire1/BUTTON_HOLD/1" }, ActionsByFrame(run));
+        Assert.Contains($"({backend}) lane=legacy_inputmanager armed", run.Log.ToString());
+    }
+
+    [Fact]
+    public void BeforeAnyLaneArms_RowsHaveNoActions()
+    {
+        var scene = new
+        {
+            name = "Forest",
+            cameras = new[] { PlayerCam },
+            legacy_buttons = new Dictionary<string, int[]> { ["Jump"] = Enumerable.Range(1, 119).ToArray() },
+        };
+        var run = OracleRun.Start(scene, "S1", 119, "CameraOracleUniversal");
+
+        Assert.Empty(ActionsByFrame(run));
+        Assert.DoesNotContain("lane=", run.Log.ToString());
+    }
+}
