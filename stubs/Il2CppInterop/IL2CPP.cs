@@ -29,7 +29,7 @@ namespace Il2CppInterop.Runtime
             return type == null ? 0 : Handle(type);
         }
 
-        // Searches the class and its parents; argc -1 takes any argument count.
+        // Searches the class and its parents.
         public static nint il2cpp_class_get_method_from_name(nint klass, string name, int argc)
         {
             lock (Methods)
@@ -40,7 +40,7 @@ namespace Il2CppInterop.Runtime
                 for (Type type = (Type)FromHandle(klass); type != null && found == 0; type = type.BaseType)
                 {
                     MethodInfo method = type.GetMethods(all).FirstOrDefault(m => m.Name == name &&
-                        !m.ContainsGenericParameters && (argc < 0 || m.GetParameters().Length == argc));
+                        !m.ContainsGenericParameters && m.GetParameters().Length == argc);
                     if (method != null) found = Handle(method);
                 }
                 return Methods[(klass, name, argc)] = found;
