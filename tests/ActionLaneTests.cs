@@ -1,4 +1,5 @@
 using System.Text.Json;
+using UnityEngine.InputSystem;
 
 namespace SybeTo.Tests;
 
@@ -42,6 +43,22 @@ public class ActionLaneTests
             [121] = "Jump/BUTTON_HOLD/1", [122] = "Throttle/BUTTON_HOLD/0.5", [123] = "Jump/BUTTON_HOLD/1",
         }, ActionsByFrame(run));
         Assert.Contains($"({backend}) lane=input_system armed (4 gameplay actions)", run.Log.ToString());
+    }
+
+    [Theory]
+    [InlineData("CameraOracleUniversal")]
+    [InlineData("CameraOracleMono")]
+    public void InputSystemLane_CarriesAHeldVectorActionWhoseFirstAxisIsZero(string mod)
+    {
+        var run = new OracleRun(new { name = "Forest", cameras = new[] { PlayerCam }, action_maps = new[] { new { name = "Player" } } });
+        Example.Host host = run.Host(mod);
+        var asset = (InputActionAsset)UnityEngine.Resources.FindObjectsOfTypeAll(typeof(InputActionAsset)).Last();
+        // Moving straight forward: the device holds a vector whose x is 0.
+        asset.actionMaps[0].AddAction("Move").SetValue(new UnityEngine.Vector3(0f, 0f, 1f));
+        host.RunFrames(120);
+        host.Quit();
+
+        Assert.Equal(new Dictionary<int, string> { [120] = "Move/BUTTON_HOLD/1" }, ActionsByFrame(run));
     }
 
     [Theory]

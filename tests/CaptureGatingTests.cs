@@ -38,11 +38,7 @@ public class CaptureGatingTests
     public void ANewSessionStartsANewDumpAndAGoneFlagClosesIt(string mod)
     {
         var run = new OracleRun(PlayerScene);
-        Environment.SetEnvironmentVariable("SYBETO_ORACLE_DIR", run.Dir);
-        var host = new Host(Scene.Load(run.ScenePath), run.Log);
-        Host.WriteCaptureFlags(run.Dir, "A");
-        host.LoadMod(mod);
-        host.Start();
+        Host host = run.Host(mod, "A");
         host.RunFrames(3);
         Host.WriteCaptureFlags(run.Dir, "B");
         Thread.Sleep(1100);

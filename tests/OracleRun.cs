@@ -25,6 +25,17 @@ internal sealed class OracleRun
         return run;
     }
 
+    /// <summary>The example's own host with capture on and the mod started; the test steps the frames.</summary>
+    public Host Host(string mod, string session = "S1")
+    {
+        Environment.SetEnvironmentVariable("SYBETO_ORACLE_DIR", Dir);
+        var host = new Host(Example.Scene.Load(ScenePath), Log);
+        Example.Host.WriteCaptureFlags(Dir, session);
+        host.LoadMod(mod);
+        host.Start();
+        return host;
+    }
+
     public string[] Dumps => Directory.GetFiles(Dir, "camera_oracle_*.ndjson").Order().ToArray();
 
     public List<JsonElement> CameraRows() => Rows(Assert.Single(Dumps));

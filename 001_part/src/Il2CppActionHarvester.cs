@@ -49,6 +49,8 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
         { "UnityEngine.CoreModule", "UnityEngine", "UnityEngine.CoreModule.dll", "UnityEngine.dll" };
 
     private const float AxisDeadzone = 0.15f;
+    // Only a boxed float is read as the value: a vector's first component is not its value.
+    private static readonly nint SingleClass = IL2CPP.GetIl2CppClass("mscorlib.dll", "System", "Single");
     private const int MaxPolledInputActions = 96;
 
     private readonly MelonLogger.Instance _log;
@@ -220,7 +222,7 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
     }
 
     // Reads the action's boxed value object and unboxes it as a float;
-    // anything unreadable falls back to 1.
+    // anything unreadable or not a float (a Vector2 move) falls back to 1.
     private float ReadActionValue(nint action)
     {
         if (_mActReadObject == IntPtr.Zero) return 1f;
@@ -229,7 +231,7 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
         try
         {
             var raw = Il2CppInterop.Runtime.IL2CPP.il2cpp_object_unbox(o);
-            if (raw != IntPtr.Zero)
+            if (raw != IntPtr.Zero && Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(o) == SingleClass)
             {
                 float f = Marshal.PtrToStructure<float>(raw);
                 return float.IsNaN(f) || float.IsInfinity(f) ? 1f : f;
