@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Sons.Inventory;
+using Sons.Items.Core;
 
 namespace SybeTo.Tests;
 
@@ -24,5 +26,25 @@ public class SonsEquipmentTests
         Assert.All(rows.Take(119), row => Assert.False(row.TryGetProperty("equipment", out _)));
         Assert.All(rows.Skip(119), row => Assert.Equal(equipment,
             row.TryGetProperty("equipment", out JsonElement e) ? e.GetRawText() : null));
+    }
+
+    [Fact]
+    public void AfterTheInventoryIsRemade_RowsCarryTheNewInventorysItems()
+    {
+        var run = new OracleRun(new
+        {
+            name = "Forest",
+            cameras = new[] { OracleRun.Camera("PlayerCam", "MainCamera") },
+            sons_hands = new { right = new { id = 380, name = "Modern Axe" } },
+        });
+        Example.Host host = run.Host("CameraOracleUniversal");
+        host.RunFrames(120);
+        // A scene reload: the player's inventory is destroyed and made anew.
+        UnityEngine.Object.Destroy(UnityEngine.Resources.FindObjectsOfTypeAll(typeof(PlayerInventory)).Single());
+        new PlayerInventory { LeftHandItem = new ItemInstance(471, new ItemData { Id = 471, Name = "Flashlight" }) };
+        host.RunFrames(1);
+        host.Quit();
+
+        Assert.Equal("{\"left\":{\"id\":471,\"name\":\"Flashlight\"}}", run.CameraRows()[^1].GetProperty("equipment").GetRawText());
     }
 }

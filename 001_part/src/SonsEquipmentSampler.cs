@@ -22,7 +22,7 @@ internal sealed partial class SonsEquipmentSampler : IDisposable
 
     private nint _inventoryClass, _itemInstanceClass, _itemDatabaseClass;
     private nint _mRightHandItem, _mLeftHandItem, _mItemId, _mItemData, _mItemById;
-    private nint _inventory; // resolved lazily after game init
+    private nint _inventory; // the live inventory, found each sample
     private struct Slot { public bool HasValue; public string Side; public int Id; public string Name; }
     private string _equipmentJson;
 
@@ -67,12 +67,10 @@ internal sealed partial class SonsEquipmentSampler : IDisposable
         if (_faulted) return;
         try
         {
-            if (_inventory == IntPtr.Zero)
-            {
-                var found = FindObjectsOfType(_inventoryClass);
-                if (found.Length == 0) return;
-                _inventory = found[0];
-            }
+            // Found anew each sample: a scene reload destroys the inventory and makes another.
+            var found = FindObjectsOfType(_inventoryClass);
+            if (found.Length == 0) return;
+            _inventory = found[0];
             var sb = new StringBuilder("{");
             bool first = true;
             AppendSlot(sb, ref first, ReadSlot("right", _mRightHandItem));
