@@ -303,8 +303,9 @@ namespace SybeTo
                 var flag = new FileInfo(_flagPath);
                 if (!flag.Exists) return false;
 
-                if (!long.TryParse(ReadFlagTextShared(_flagPath), out long startedUnix)) return true;
-                if (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - startedUnix <= FlagStaleSeconds) return true;
+                // Content that is no timestamp (empty, half-written) falls to the file's own age.
+                if (long.TryParse(ReadFlagTextShared(_flagPath), out long startedUnix) &&
+                    DateTimeOffset.UtcNow.ToUnixTimeSeconds() - startedUnix <= FlagStaleSeconds) return true;
 
                 return (DateTime.UtcNow - flag.LastWriteTimeUtc).TotalSeconds <= FlagStaleSeconds;
             }

@@ -103,11 +103,9 @@ namespace SybeTo
                 var info = new FileInfo(_flagPath);
                 if (!info.Exists) return false;
                 string txt = ReadFlagTextShared(_flagPath);
-                if (!long.TryParse(txt, out long ts))
-                    return true; // can't parse — present but unknown timing: trust presence
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                if (now - ts <= FlagStaleSeconds) return true;
-                // Tolerate clock skew: fall back to the file's own age.
+                if (long.TryParse(txt, out long ts) && now - ts <= FlagStaleSeconds) return true;
+                // Unparsed content or clock skew: fall back to the file's own age.
                 return (DateTime.UtcNow - info.LastWriteTimeUtc).TotalSeconds <= FlagStaleSeconds;
             }
             catch

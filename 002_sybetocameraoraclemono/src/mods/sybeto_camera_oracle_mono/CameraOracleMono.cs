@@ -214,7 +214,8 @@ namespace SybeTo
                 long stamp;
                 if (!long.TryParse(raw, out stamp))
                 {
-                    return true;
+                    // No timestamp (empty, half-written): the file's own age decides.
+                    return (DateTime.UtcNow - File.GetLastWriteTimeUtc(_flagPath)).TotalSeconds <= FlagStaleSeconds;
                 }
 
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
