@@ -33,6 +33,7 @@ public class ActionLaneTests
                     new { name = "Sprint", held = new[] { 121 }, enabled = false },
                     new { name = "Look", held = new[] { 121, 122, 123, 124 } },
                 } },
+                new { name = "Equipment", actions = new object[] { new { name = "Wield", held = new[] { 124 } } } },
                 new { name = "UI", actions = new object[] { new { name = "Submit", held = new[] { 122 } } } },
             },
         };
@@ -40,9 +41,9 @@ public class ActionLaneTests
 
         Assert.Equal(new Dictionary<int, string>
         {
-            [121] = "Jump/BUTTON_HOLD/1", [122] = "Throttle/BUTTON_HOLD/0.5", [123] = "Jump/BUTTON_HOLD/1",
+            [121] = "Jump/BUTTON_HOLD/1", [122] = "Throttle/BUTTON_HOLD/0.5", [123] = "Jump/BUTTON_HOLD/1", [124] = "Wield/BUTTON_HOLD/1",
         }, ActionsByFrame(run));
-        Assert.Contains($"({backend}) lane=input_system armed (4 gameplay actions)", run.Log.ToString());
+        Assert.Contains($"({backend}) lane=input_system armed (5 gameplay actions)", run.Log.ToString());
     }
 
     [Theory]

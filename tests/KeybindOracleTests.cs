@@ -30,6 +30,7 @@ public class KeybindOracleTests
                 new { name = "Fire", bindings = new[] { "<Mouse>/leftButton", "<Mouse>/delta" } },
                 new { name = "PickUp", bindings = new[] { "<Keyboard>/e" } },
             } },
+            new { name = "Equipment", actions = new object[] { new { name = "Wield", bindings = new[] { "<Keyboard>/q" } } } },
             new { name = "UI", actions = new object[] { new { name = "Submit", bindings = new[] { "<Keyboard>/enter" } } } },
         },
     };
@@ -41,7 +42,7 @@ public class KeybindOracleTests
 
         Assert.Equal("{\"schema\":\"sybeto.keybind_oracle.v1\",\"engine\":\"unity\",\"device\":\"kbm\",\"bindings\":[" +
             "{\"key\":\"Mouse0\",\"action\":\"Fire\"},{\"key\":\"e\",\"action\":\"Interact\"}," +
-            "{\"key\":\"e\",\"action\":\"PickUp\"},{\"key\":\"space\",\"action\":\"Jump\"}]}\n",
+            "{\"key\":\"e\",\"action\":\"PickUp\"},{\"key\":\"q\",\"action\":\"Wield\"},{\"key\":\"space\",\"action\":\"Jump\"}]}\n",
             File.ReadAllText(Path.Combine(run.Dir, "keybind_oracle.ndjson")));
     }
 

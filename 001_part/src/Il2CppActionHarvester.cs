@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using Il2CppInterop.Runtime;
 using MelonLoader;
 using static SybeTo.Il2CppInvoke;
@@ -38,7 +39,7 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
     // Context markers: label UI / menu / photo / map / vehicle-selection actions.
     private static readonly string[] NonGameplayMarkers =
     {
-        "ui","menu","photomode","photo","mapscreen","worldmap","vehicleselect",
+        "menu","photomode","photo","mapscreen","worldmap","vehicleselect",
         "weaponwheel","radial","videoeditor","replay","editor","pause","inventory",
         "dialog","dialogue","cinematic","credits","loading","debug","console",
         "minimap","hud"
@@ -328,6 +329,8 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
         if (String.IsNullOrEmpty(name)) return false;
         var n = name.ToLowerInvariant();
         if (n == "player" || n == "gameplay" || n == "default" || n == "ingame" || n == "in game") return false;
+        // "UI" as a word of its own (UI, PlayerUI, ui_nav), never inside one (Equipment, Building).
+        if (Regex.IsMatch(name, "UI|Ui(?![a-z])|(?<![a-z])ui(?![a-z])")) return true;
         foreach (var m in NonGameplayMarkers)
             if (n.IndexOf(m, StringComparison.Ordinal) >= 0) return true;
         return false;

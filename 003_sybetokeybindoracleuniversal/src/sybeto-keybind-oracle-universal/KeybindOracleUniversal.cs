@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using MelonLoader;
 using MelonLoader.Utils;
 using Il2CppInterop.Runtime;
@@ -37,7 +38,7 @@ namespace SybeTo
         // Context names containing any of these markers are treated as UI /
         // non-gameplay contexts and kept out of the gameplay bindings.
         private static readonly string[] NonGameplayMarkers =
-            { "ui", "menu", "photomode", "photo mode", "photo", "map screen", "mapscreen", "worldmap", "world map", "vehicleselect", "vehicle select",
+            { "menu", "photomode", "photo mode", "photo", "map screen", "mapscreen", "worldmap", "world map", "vehicleselect", "vehicle select",
               "weaponwheel", "weapon wheel", "radialmenu", "radial", "videoeditor", "video editor", "replay", "editor", "pause", "inventory",
               "dialog", "dialogue", "cinematic", "credits", "loadingscreen", "loading", "debug", "console", "minimap" };
 
@@ -184,6 +185,8 @@ namespace SybeTo
             string n = name.ToLowerInvariant();
             // Exact gameplay markers stay gameplay.
             if (n == "player" || n == "gameplay" || n == "default" || n == "ingame" || n == "in game") return false;
+            // "UI" as a word of its own (UI, PlayerUI, ui_nav), never inside one (Equipment, Building).
+            if (Regex.IsMatch(name, "UI|Ui(?![a-z])|(?<![a-z])ui(?![a-z])")) return true;
             foreach (var m in NonGameplayMarkers)
                 if (n.IndexOf(m, StringComparison.Ordinal) >= 0) return true;
             return false;

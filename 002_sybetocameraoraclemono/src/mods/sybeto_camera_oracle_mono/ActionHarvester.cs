@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using MelonLoader;
 
@@ -28,7 +29,7 @@ namespace SybeTo
         // Context markers: label UI / menu / photo / map / vehicle-selection actions.
         static readonly string[] NonGameplayMarkers =
         {
-            "ui","menu","photomode","photo","mapscreen","worldmap","vehicleselect",
+            "menu","photomode","photo","mapscreen","worldmap","vehicleselect",
             "weaponwheel","radial","videoeditor","replay","editor","pause","inventory",
             "dialog","dialogue","cinematic","credits","loading","debug","console",
             "minimap","hud"
@@ -357,6 +358,11 @@ namespace SybeTo
             if (n == "player" || n == "gameplay" || n == "default" || n == "ingame" || n == "in game")
             {
                 return false;
+            }
+            // "UI" as a word of its own (UI, PlayerUI, ui_nav), never inside one (Equipment, Building).
+            if (Regex.IsMatch(name, "UI|Ui(?![a-z])|(?<![a-z])ui(?![a-z])"))
+            {
+                return true;
             }
             foreach (string m in NonGameplayMarkers)
             {
