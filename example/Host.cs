@@ -75,7 +75,8 @@ public sealed class Host
             : Assembly.Load(fileOrName);
         MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>()
             ?? throw new InvalidOperationException(fileOrName + " has no MelonInfo: not a MelonLoader mod");
-        if (!assembly.GetCustomAttributes<MelonGameAttribute>().Any(g => g.Developer == null && g.Name == null))
+        if (!assembly.GetCustomAttributes<MelonGameAttribute>().Any(g => g.Developer == null && g.Name == null ||
+                g.Developer == _scene.Developer && g.Name == _scene.Game))
             throw new InvalidOperationException(info.Name + " is not marked for this game (MelonGame)");
         var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
         mod.LoggerInstance = new MelonLogger.Instance(info.Name, _log);

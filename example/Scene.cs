@@ -6,6 +6,8 @@ namespace SybeTo.Example;
 public sealed class Scene
 {
     public string Name { get; set; } = "Game";
+    public string Developer { get; set; } // the game's developer and title, that a mod's MelonGame may name
+    public string Game { get; set; }
     public bool Srp { get; set; }
     public List<CameraSpec> Cameras { get; set; } = new();
     public List<ActionMapSpec> ActionMaps { get; set; } = new();
@@ -20,7 +22,7 @@ public sealed class Scene
     };
 
     public static Scene Load(string path) =>
-        JsonSerializer.Deserialize<Scene>(File.ReadAllText(path), Json) ?? throw new InvalidDataException(path + " holds no scene");
+        JsonSerializer.Deserialize<Scene>(File.ReadAllText(path), Json) ?? throw new JsonException(path + " holds no scene");
 }
 
 public sealed class CameraSpec
