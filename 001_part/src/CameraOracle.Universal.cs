@@ -69,6 +69,7 @@ namespace SybeTo
             public int QueuedLines;
             public volatile bool StopRequested;
             public volatile bool Failed;
+            public bool QuitRetryUsed; // a stopped writer's one recovery attempt is spent
             public int FailureCount;
             public int WriterRetryTotal;
             public int WriterFailureEpisodeCount;
@@ -666,6 +667,7 @@ namespace SybeTo
             {
                 FinishWriterCleanup(state);
                 state.RetryAtMs = int.MinValue;
+                state.QuitRetryUsed = true;
                 if (StartWriter(state))
                 {
                     state.StopRequested = true;
@@ -934,7 +936,9 @@ namespace SybeTo
                     // cameras wait through the ordinary retry interval or
                     // until the next DLL tick after the active flag returns.
                     state.RetryAtMs = int.MinValue;
-                    if (StartWriter(state)) state.StopRequested = true;
+                    bool retry = !state.QuitRetryUsed;
+                    state.QuitRetryUsed = true;
+                    if (retry && StartWriter(state)) state.StopRequested = true;
                     else
                     {
                         FinishWriterCleanup(state);

@@ -79,6 +79,7 @@ namespace SybeTo
             public int QueuedLines;
             public volatile bool StopRequested;
             public volatile bool Failed;
+            public bool QuitRetryUsed; // a stopped writer's one recovery attempt is spent
             public int FailureCount;
             public int RetryAtMs = int.MinValue;
             public int WriterRetryTotal;
@@ -504,6 +505,7 @@ namespace SybeTo
             {
                 FinishWriterCleanup(state);
                 state.RetryAtMs = int.MinValue; // One bounded quit readiness probe.
+                state.QuitRetryUsed = true;
                 if (StartWriter(state))
                 {
                     state.StopRequested = true;
@@ -814,7 +816,9 @@ namespace SybeTo
                 {
                     // Bounded quit recovery: a single immediate retry.
                     state.RetryAtMs = int.MinValue;
-                    if (StartWriter(state))
+                    bool retry = !state.QuitRetryUsed;
+                    state.QuitRetryUsed = true;
+                    if (retry && StartWriter(state))
                     {
                         state.StopRequested = true;
                     }
