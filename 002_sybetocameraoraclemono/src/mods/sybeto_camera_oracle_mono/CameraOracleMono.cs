@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Runtime.InteropServices;
 using UnityEngine;
@@ -1271,7 +1272,9 @@ namespace SybeTo
 
         static string Esc(string s)
         {
-            return string.IsNullOrEmpty(s) ? "" : s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+            string escaped = string.IsNullOrEmpty(s) ? "" : s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+            // Control characters (a tab or newline in a camera or scene name) as \u escapes: one record a line.
+            return Regex.Replace(escaped, "[\\u0000-\\u001f]", c => "\\u" + ((int)c.Value[0]).ToString("x4"));
         }
 
         const int ActionProbeWarmupFrames = 120;
