@@ -162,7 +162,12 @@ internal sealed partial class Il2CppActionHarvester : IDisposable
         // Keep gameplay buttons only; look axes and non-gameplay contexts are skipped.
         var axes = new List<string>();
         foreach (var n in candidates)
-            if (!IsLookAxis(n) && !IsNonGameplayContext(n)) axes.Add(n);
+            if (!IsLookAxis(n) && !IsNonGameplayContext(n))
+            {
+                // Probe: GetButton throws for a button the game never set up, or with legacy input off.
+                try { InvokeBoolStr(_mLegacyGetButton, IntPtr.Zero, n); axes.Add(n); }
+                catch (InvalidOperationException) { }
+            }
         _legacyAxes = axes.ToArray();
         return _legacyAxes.Length > 0;
     }

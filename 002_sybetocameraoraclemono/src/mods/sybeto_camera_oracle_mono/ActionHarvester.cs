@@ -233,7 +233,9 @@ namespace SybeTo
             {
                 if (!IsLookAxis(n) && !IsNonGameplayContext(n))
                 {
-                    axes.Add(n);
+                    // Probe: GetButton throws for a button the game never set up, or with legacy input off.
+                    try { Input.GetButton(n); axes.Add(n); }
+                    catch (Exception) { }
                 }
             }
             _legacyAxes = axes.ToArray();
